@@ -172,6 +172,93 @@ namespace zalsafen
 		}
 
     /// <summary>
+    /// Reads one value of the type at pos and advances pos. A struct is read field by field, an
+    /// array element by element to the end of the data. Past the end, pos becomes uint.MaxValue.
+    /// </summary>
+    private static object get_rsp_val(Type type, rsp_buf buf, ref uint pos)
+    {
+      if (type == typeof(string))
+      {
+        int end = pos < buf.data_len ? Array.IndexOf(buf.data, (byte)0, (int)pos, buf.data_len - (int)pos) : -1;
+        if (end < 0)
+        {
+          pos = uint.MaxValue;
+          return null;
+        }
+        string text = System.Text.Encoding.ASCII.GetString(buf.data, (int)pos, end - (int)pos);
+        pos = (uint)end + 1;
+        return text;
+      }
+      if (type.IsArray)
+      {
+        Type item_type = type.GetElementType();
+        System.Collections.ArrayList items = new System.Collections.ArrayList();
+        while (pos < buf.data_len)
+          items.Add(get_rsp_val(item_type, buf, ref pos));
+        return items.ToArray(item_type);
+      }
+      if (!type.IsPrimitive)
+      {
+        object value = Activator.CreateInstance(type);
+        foreach (FieldInfo field in type.GetFields())
+          field.SetValue(value, get_rsp_val(field.FieldType, buf, ref pos));
+        return value;
+      }
+
+      uint size;
+      switch (Type.GetTypeCode(type))
+      {
+        case TypeCode.Byte:   size = 1; break;
+        case TypeCode.UInt16: size = 2; break;
+        case TypeCode.Double: size = 8; break;
+        default:              size = 4; break;
+      }
+      if (pos > buf.data_len || buf.data_len - pos < size)
+      {
+        pos = uint.MaxValue;
+        return null;
+      }
+      switch (Type.GetTypeCode(type))
+      {
+        case TypeCode.Byte:    return buf.data[pos++];
+        case TypeCode.UInt16:
+          {
+            ushort value = BitConverter.ToUInt16(buf.data, (int)pos);
+            pos += 2;
+            return value;
+          }
+        case TypeCode.UInt32:  return (uint)get_int32(buf.data, ref pos);
+        case TypeCode.Int32:   return get_int32(buf.data, ref pos);
+        case TypeCode.Boolean: return get_int32(buf.data, ref pos) != 0;
+        case TypeCode.Single:
+          {
+            _float_union value = new _float_union();
+            value.ival = get_int32(buf.data, ref pos);
+            return value.fval;
+          }
+        case TypeCode.Double:
+          {
+            _double_union value = new _double_union();
+            value.ival = (uint)get_int32(buf.data, ref pos) | ((long)get_int32(buf.data, ref pos) << 32);
+            return value.fval;
+          }
+      }
+      pos = uint.MaxValue;
+      return null;
+    }
+
+    /// <summary>
+    /// The address of the buffer's data, zero for no buffer.
+    /// </summary>
+    private static unsafe IntPtr get_ptr(rsp_buf buf)
+    {
+      if (buf == null)
+        return IntPtr.Zero;
+      fixed (byte* pin = &buf.data[0])
+        return (IntPtr)pin;
+    }
+
+    /// <summary>
     /// Reads rsp from buf at pos and advances pos. A struct is filled field by field inside its
     /// box. An array takes each element's type from its current value, so no element may be null.
     /// Any other type sets pos to uint.MaxValue so the caller reports a decode failure.

@@ -266,7 +266,7 @@ namespace zalsafen.ips
       }
 
       // Success means execute returned null.
-      bool ok = (null == cmd.execute(_node, (uint)Calibrator.Cmd.Control, (object)call_arg));
+      bool ok = (null == cmd.execute(_node, (int)Calibrator.Cmd.Control, (object)call_arg));
 
       return ok;
     }
@@ -277,7 +277,7 @@ namespace zalsafen.ips
       // Sends only the device name, without the cal id.
       object[] call_arg = { (byte)Calibrator.Subcmd.CancelCalibration, _device_name };
 
-      bool ok = (null == cmd.execute(_node, (uint)Calibrator.Cmd.Control, (object)call_arg));
+      bool ok = (null == cmd.execute(_node, (int)Calibrator.Cmd.Control, (object)call_arg));
 
       return ok;
 

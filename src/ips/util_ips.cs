@@ -193,7 +193,7 @@ namespace zalsafen.ips
 
             try
             {
-                int p = (int)ptr;
+                long p = (long)ptr;
                 int stride = Marshal.SizeOf(typeof(signal_data));
                 // The lock is shared with the delivery thread and is held only for the copy, which
                 // keeps native callback threads short.

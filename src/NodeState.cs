@@ -1,0 +1,9 @@
+namespace zalsafen
+{
+  public enum NodeState
+  {
+    Deleted,
+    Online,
+    Unavailable
+  }
+}
