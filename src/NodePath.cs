@@ -28,7 +28,7 @@ namespace zalsafen
     {
       get
       {
-        if (_bytes.Length == 0 || this == Undef)
+        if (_bytes.Length == 0)
           return Undef;
         byte[] parent = new byte[_bytes.Length - 1];
         Array.Copy(_bytes, parent, parent.Length);
