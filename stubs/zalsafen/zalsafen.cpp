@@ -195,10 +195,6 @@ std::vector<Node *> clients_of(Sim &s, Node *n) {
   return clients;
 }
 
-void run(const Events &events) {
-  for (const auto &event : events) event();
-}
-
 std::function<void()> multicast(Sim &s, int code, const Node *n, const std::string &data) {
   std::vector<byte> path = path_of(s, n);
   return [&s, code, path, data] {
@@ -405,7 +401,7 @@ void tick_loop(Sim *s) {
           for (Node *child : c->children) tick(*s, child, events);
         }
     }
-    run(events);
+    for (const auto &event : events) event();
   }
 }
 
