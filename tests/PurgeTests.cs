@@ -48,20 +48,17 @@ namespace zalsafen.Tests
         purger.CfgTimeChanged += value => seen.Enqueue("CfgTime " + value);
         purger.PurgeTimerChanged += value => seen.Enqueue("PurgeTimer " + value);
         purger.DualSensorChanged += value => seen.Enqueue("DualSensor " + value);
+        ConcurrentQueue<bool> second = new ConcurrentQueue<bool>();
+        purger.PurgedChanged += value => second.Enqueue(value);
+        Assert.Equal(new[] { true }, second);
 
         double[] changed = { 0, 3, 7, 45, 9, 0 }, initial = { 1, 2, 0, 30, 0, 1 };
         for (uint signo = 0; signo < 6; signo++)
           Plant.sim_set_value(Address, "PurgeStatus", signo, changed[signo]);
         string[] expected = { "Purged False", "PurgeState Fault", "ErrorCode 7", "CfgTime 45", "PurgeTimer 9", "DualSensor False" };
-        Plant.WaitFor(() => expected.All(seen.Contains));
-
-        ConcurrentQueue<bool> second = new ConcurrentQueue<bool>();
-        purger.PurgedChanged += value => second.Enqueue(value);
-        Assert.Equal(new[] { false }, second);
-
+        Plant.WaitFor(() => expected.All(seen.Contains) && second.Contains(false));
         for (uint signo = 0; signo < 6; signo++)
           Plant.sim_set_value(Address, "PurgeStatus", signo, initial[signo]);
-        Plant.WaitFor(() => second.Contains(true));
       }
     }
 
