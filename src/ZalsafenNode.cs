@@ -305,7 +305,7 @@ namespace zalsafen
       {
         ModuleInfo[] result;
         if (_mod_info.Count == 0)
-          _mod_info = ModuleInfo.GetFrom(this);
+          _mod_info.AddRange(ModuleInfo.GetFrom(this));
         result = _mod_info.ToArray();
         return result;
       }
@@ -381,6 +381,11 @@ namespace zalsafen
           possible_deletions.Add(node);
 
       UpdateChildNodes();
+      // Children that the fresh client list still holds are kept.
+      lock (_clientListLock)
+        if (_clientList != null)
+          foreach (node_util.client_entry client in _clientList)
+            possible_deletions.RemoveAll(node => node.Path == _path + client.connection_id);
       foreach (ZalsafenNode node in possible_deletions)
         if (node.State == NodeState.Online)
           node.SetState(NodeState.Deleted);

@@ -76,7 +76,7 @@ namespace zalsafen
 
 					// Only one array level is allowed per format. A second '+' makes the whole
 					// format null.
-					if (cmd_fmt.Contains("+"))
+					if (cmd_fmt == null || cmd_fmt.Contains("+"))
 						cmd_fmt = null;
 					else
 					{
@@ -95,8 +95,9 @@ namespace zalsafen
 
     /// <summary>
     /// Integers and bools go by value in the IntPtr slot. Float, double and string values go as the
-    /// address of an array copy, and that copy replaces the element in cmd_args so it stays
-    /// referenced. Any unsupported element makes the result null.
+    /// address of an array copy on the pinned heap, so a collection cannot move it, and that copy
+    /// replaces the element in cmd_args so it stays referenced. Any unsupported element makes the
+    /// result null.
     /// </summary>
     private static unsafe string make_request(object[] cmd_args, out IntPtr[] args)
     {
@@ -132,7 +133,8 @@ namespace zalsafen
 						  break;
 					  case TypeCode.Single:
 						  {
-							  float[] single = { (float)cmd_arg };
+							  float[] single = GC.AllocateArray<float>(1, true);
+							  single[0] = (float)cmd_arg;
 							  fixed (float* pin = &single[0])
 								  args[index] = (IntPtr)pin;
 							  cmd_args[index] = single;
@@ -140,7 +142,8 @@ namespace zalsafen
 						  }
 					  case TypeCode.Double:
 						  {
-							  double[] single = { (double)cmd_arg };
+							  double[] single = GC.AllocateArray<double>(1, true);
+							  single[0] = (double)cmd_arg;
 							  fixed (double* pin = &single[0])
 								  args[index] = (IntPtr)pin;
 							  cmd_args[index] = single;
@@ -148,7 +151,9 @@ namespace zalsafen
 						  }
 					  case TypeCode.String:
 						  {
-							  sbyte[] text = (sbyte[])(util.cstr)((string)cmd_arg);
+							  sbyte[] bytes = (sbyte[])(util.cstr)((string)cmd_arg);
+							  sbyte[] text = GC.AllocateArray<sbyte>(bytes.Length, true);
+							  bytes.CopyTo(text, 0);
 							  fixed (sbyte* pin = &text[0])
 								  args[index] = (IntPtr)pin;
 							  cmd_args[index] = text;
@@ -444,6 +449,11 @@ namespace zalsafen
       /// Every subscription decodes from this one shared buffer.
       /// </summary>
       public readonly static rsp_buf buffer = new rsp_buf();
+      /// <summary>
+      /// Pinned once, because native code writes later broadcasts into the buffer after subscribe
+      /// returns. The handle is never freed.
+      /// </summary>
+      public readonly static IntPtr pinned_data = GCHandle.Alloc(buffer.data, GCHandleType.Pinned).AddrOfPinnedObject();
       public static native.zalsafen_misc_mcast_cb zalsafen_misc_mcast_cb;
       private readonly mcast_delegate callback;
       private readonly Type multicast;
@@ -475,7 +485,8 @@ namespace zalsafen
       }
     }
     /// <summary>
-    /// Fixed 2000-byte capacity. data_len holds how many bytes of data are valid.
+    /// Fixed 2000-byte capacity, on the pinned heap because native code writes into it by address.
+    /// data_len holds how many bytes of data are valid.
     /// </summary>
     private class rsp_buf
     {
@@ -484,7 +495,7 @@ namespace zalsafen
 
       public rsp_buf()
       {
-        data = new byte[2000];
+        data = GC.AllocateArray<byte>(2000, true);
         data_len = 0;
       }
     }
@@ -502,14 +513,9 @@ namespace zalsafen
         mcast_receiver client = new mcast_receiver(mcast, callback);
         IntPtr client_ptr = util.cookie_marshal.MakePtr(client);
 
-        // Pinned because native code writes later broadcasts into this buffer after subscribe
-        // returns. The handle is not freed here.
-        GCHandle gch = GCHandle.Alloc(mcast_receiver.buffer.data, GCHandleType.Pinned);
-        IntPtr pinned_data = gch.AddrOfPinnedObject();
-
         native.zalsafen_misc_mcast_subscribe(
           (int)code, (sbyte[])(util.cstr)mcast_fmt, mcast_receiver.zalsafen_misc_mcast_cb, 
-          pinned_data, mcast_receiver.buffer.data.Length, client_ptr);
+          mcast_receiver.pinned_data, mcast_receiver.buffer.data.Length, client_ptr);
       }
       else
         util.LogException(new ZalsafenException("misc-mcast ; invalid subscribe"), true);

@@ -15,6 +15,12 @@ namespace zalsafen.Tests
       Assert.Equal(IPAddress.Parse("127.0.0.1"), ips.Address);
       Assert.Equal("IPS:LAN1:127.0.0.1", ips.ToString());
       Assert.Equal(NodeState.Online, ips.MainNode.State);
+      ZalsafenNode child = ips.MainNode.Who()[0];
+      // A second connection to the same controller keeps its child nodes.
+      IPS again = new IPS(IPAddress.Parse("127.0.0.1"));
+      Assert.Same(ips.MainNode, again.MainNode);
+      Assert.Equal(NodeState.Online, child.State);
+      again.Dispose();
       ips.Dispose();
       Assert.Equal(NodeState.Deleted, ips.MainNode.State);
       Assert.DoesNotContain(ips.MainNode, ZalsafenClientNode.Instance.Nodes);
