@@ -87,12 +87,14 @@ namespace zalsafen.Tests
     }
 
     [Fact]
-    public void A_PurgeStatus_device_that_appears_after_connect_is_found()
+    public void A_PurgeStatus_device_that_appears_after_connect_is_found_and_a_missing_one_throws()
     {
       using (IPS ips = new IPS(IPAddress.Parse("127.0.0.5")))
       {
         Assert.True(ips.Purger.Purged);
       }
+      using (IPS ips = new IPS(IPAddress.Parse("127.0.0.9")))
+        Assert.Throws<ZalsafenException>(() => ips.Purger);
     }
 
     [Fact]

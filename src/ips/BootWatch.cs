@@ -301,6 +301,9 @@ namespace zalsafen.ips
 
         lock (m_cfg_loaded)
         {
+          // A node dropped meanwhile stays dropped, and its tracker ends.
+          if (!m_cfg_loaded.ContainsKey(node))
+            break;
           m_cfg_loaded[node] = ns;
         }
 

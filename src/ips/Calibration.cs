@@ -131,7 +131,8 @@ namespace zalsafen.ips
 
       foreach (Calibration c in _calibrations)
       {
-        if (ReferenceEquals(c._node, device.HostNode) && c._device_name == device.Name)
+        // The device name matches without regard to case, as in find_or_create.
+        if (ReferenceEquals(c._node, device.HostNode) && 0 == string.Compare(c._device_name, device.Name, true))
         {
           calibrations.Add(c);
         }

@@ -350,6 +350,7 @@ namespace zalsafen.ips
         {
           System.Threading.Thread.Sleep(100);
         }
+        _ips.OnDeviceCreate += _ips_OnDeviceCreate;
         var devs = _ips.Devices;
         if (devs != null && devs.Length > 0)
         {
@@ -363,17 +364,22 @@ namespace zalsafen.ips
           }
         }
         // If the device is not listed yet, this waits up to 30 s for the controller to announce
-        // it. On timeout Device stays null. Exceptions in this method are logged and swallowed.
+        // it; the listener is attached before the list is read, so no announcement falls between.
+        // On timeout this throws. Exceptions in this method are logged and passed on.
         if (this.Device == null)
         {
-          _ips.OnDeviceCreate += _ips_OnDeviceCreate;
-          _deviceCreated.WaitOne(30000);
-          _ips.OnDeviceCreate -= _ips_OnDeviceCreate;
+          if (!_deviceCreated.WaitOne(30000))
+            throw new ZalsafenException("No " + DEVICE_NAME + " device on " + _ips.MainNode);
         }
       }
       catch (Exception ex)
       {
         Log.Exception(ex);
+        throw;
+      }
+      finally
+      {
+        _ips.OnDeviceCreate -= _ips_OnDeviceCreate;
       }
     }
 

@@ -158,8 +158,7 @@ namespace zalsafen.ips
 
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                if (device_created != null)
-                    device_created(ZalsafenClientNode.Instance.FindOrCreateNode(path), deviceName, isfixed, status);
+                device_created?.Invoke(ZalsafenClientNode.Instance.FindOrCreateNode(path), deviceName, isfixed, status);
             });
         }
         static void on_par_change(IntPtr server, IntPtr devname, UInt32 parno, double value, long ftime)
@@ -172,8 +171,7 @@ namespace zalsafen.ips
 
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                if (param_changed != null)
-                    param_changed(ZalsafenClientNode.Instance.FindOrCreateNode(path), deviceName, 
+                param_changed?.Invoke(ZalsafenClientNode.Instance.FindOrCreateNode(path), deviceName, 
                         parno, value, DateTime.FromFileTime(ftime));
             });
         }
@@ -239,8 +237,7 @@ namespace zalsafen.ips
 
                 // dispatch the signal_changed event to all listeners.
                 // we have to batch to prevent the event buffer - overwriting itself at higher trace rates.
-                if (signal_changed != null)
-                    signal_changed(batch);
+                signal_changed?.Invoke(batch);
             }
 
         }
@@ -379,7 +376,7 @@ namespace zalsafen.ips
             util.LogZalsafenRes(ipr);
             // A zero pointer from native means success. Any other value is error text, which was
             // logged above.
-            return (int)ipr == 0;
+            return ipr == IntPtr.Zero;
         }
     }
 } /// end of zalsafen.ips namespace
