@@ -84,13 +84,11 @@ namespace zalsafen
     {
       get
       {
-        IList<ZalsafenPort> result;
         lock (_portsLock)
         {
           // A copy, so callers can iterate while the list is replaced.
-          result = _ports.ToArray();
+          return _ports.ToArray();
         }
-        return result;
       }
     }
 
@@ -303,11 +301,9 @@ namespace zalsafen
     {
       lock (_mod_info)
       {
-        ModuleInfo[] result;
         if (_mod_info.Count == 0)
           _mod_info.AddRange(ModuleInfo.GetFrom(this));
-        result = _mod_info.ToArray();
-        return result;
+        return _mod_info.ToArray();
       }
     }
 
@@ -325,7 +321,7 @@ namespace zalsafen
           result = parent.path_from(root) + '/';
         result += FullAddress;
       }
-      return (string)result;
+      return result;
     }
     /// <summary>
     /// Ports are matched by PortName only. An existing port keeps its original network name and
@@ -346,9 +342,8 @@ namespace zalsafen
         }
         if (result == null)
         {
-          ZalsafenPort new_port = new ZalsafenPort(this, network_name, host_portname, host_address);
-          _ports.Add(new_port);
-          result = new_port;
+          result = new ZalsafenPort(this, network_name, host_portname, host_address);
+          _ports.Add(result);
         }
       }
       return result;

@@ -514,7 +514,7 @@ namespace zalsafen
         IntPtr client_ptr = util.cookie_marshal.MakePtr(client);
 
         native.zalsafen_misc_mcast_subscribe(
-          (int)code, (sbyte[])(util.cstr)mcast_fmt, mcast_receiver.zalsafen_misc_mcast_cb, 
+          code, (sbyte[])(util.cstr)mcast_fmt, mcast_receiver.zalsafen_misc_mcast_cb, 
           mcast_receiver.pinned_data, mcast_receiver.buffer.data.Length, client_ptr);
       }
       else

@@ -260,16 +260,13 @@ namespace zalsafen.ips
         List<object> carg = new List<object>(call_arg);
         foreach(float t in arguments)
         {
-          float f = (float)t;
-          carg.Add(f);
+          carg.Add(t);
         }
         call_arg = carg.ToArray();
       }
 
       // Success means execute returned null.
-      bool ok = (null == cmd.execute(_node, (int)Calibrator.Cmd.Control, (object)call_arg));
-
-      return ok;
+      return null == cmd.execute(_node, (int)Calibrator.Cmd.Control, call_arg);
     }
 
 
@@ -278,9 +275,7 @@ namespace zalsafen.ips
       // Sends only the device name, without the cal id.
       object[] call_arg = { (byte)Calibrator.Subcmd.CancelCalibration, _device_name };
 
-      bool ok = (null == cmd.execute(_node, (int)Calibrator.Cmd.Control, (object)call_arg));
-
-      return ok;
+      return null == cmd.execute(_node, (int)Calibrator.Cmd.Control, call_arg);
 
     }
 

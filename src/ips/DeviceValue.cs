@@ -24,8 +24,7 @@ namespace zalsafen.ips
         {
           if (Age.TotalMilliseconds > 1000)
           {
-            double value = Owner.ReadSignal(Index);
-            InternalUpdate(value, DateTime.Now);
+            InternalUpdate(Owner.ReadSignal(Index), DateTime.Now);
           }
         }
 

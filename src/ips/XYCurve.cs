@@ -193,7 +193,7 @@ namespace zalsafen.ips
 		{
 			object[] args = new object[] { (byte)3, _owner.ipsHostName, (byte)_index };
 			object value = typeof(CurveData);
-			string err = cmd.execute(_owner.ipsHostNode, XYCurveCommand, (object)args, ref value);
+			string err = cmd.execute(_owner.ipsHostNode, XYCurveCommand, args, ref value);
 			if (err == null)
 				data = (CurveData)value;
 		}

@@ -159,9 +159,9 @@ namespace zalsafen.ips
 
         internal static Signal FindSignal(byte server, ushort handle)
         {
-            long hkey = (((long)server) << 16) | (ushort)handle;
+            long hkey = (((long)server) << 16) | handle;
             lock (_signal_map)
-                return _signal_map.ContainsKey(hkey) ? _signal_map[hkey] : (Signal)null;
+                return _signal_map.ContainsKey(hkey) ? _signal_map[hkey] : null;
         }
 
 
@@ -171,8 +171,7 @@ namespace zalsafen.ips
 
         internal void UpdateCurrentValue()
         {
-            double value = this.Owner.ReadSignal(this.Index);
-            this.InternalUpdate(this.m_unit.Convert(value));
+            this.InternalUpdate(this.m_unit.Convert(this.Owner.ReadSignal(this.Index)));
         }
     }
 }
