@@ -19,7 +19,7 @@ namespace zalsafen.ips
     Signal _sigFlow = null;
     Signal _sigStatus = null;
 
-    public delegate void Handler<TSender>(TSender sender);
+    public delegate void Handler<TValue>(TValue value);
     
     #region Event Handling
 

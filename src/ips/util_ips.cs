@@ -252,16 +252,16 @@ namespace zalsafen.ips
                 // exit condition.
                 new Thread(new ThreadStart(change_delivery_thread)) { IsBackground = true, Priority = ThreadPriority.AboveNormal }.Start();
 
-                native.dev_create_cb a = new native.dev_create_cb(on_dev_create);
-                native.par_change_cb b = new native.par_change_cb(on_par_change);
-                native.sig_change_cb c = new native.sig_change_cb(on_sig_change);
+                native.dev_create_cb dev_create = new native.dev_create_cb(on_dev_create);
+                native.par_change_cb par_change = new native.par_change_cb(on_par_change);
+                native.sig_change_cb sig_change = new native.sig_change_cb(on_sig_change);
 
                 /// Keep them references alive!!
-                util.cookie_marshal.MakePtr(a);
-                util.cookie_marshal.MakePtr(b);
-                util.cookie_marshal.MakePtr(c);
+                util.cookie_marshal.MakePtr(dev_create);
+                util.cookie_marshal.MakePtr(par_change);
+                util.cookie_marshal.MakePtr(sig_change);
 
-                if (native.zalsafen_ips_initialize(a, b, c) == false)
+                if (native.zalsafen_ips_initialize(dev_create, par_change, sig_change) == false)
                     util.LogZalsafenRes("zalsafen_ips_initialize() failed");
             }
             catch (Exception x)
